@@ -1,14 +1,44 @@
 namespace MidaZa.Core;
 
 /// <summary>Calm setup card copy. Never embed tokens, PINs, or scriptlines.</summary>
-public sealed record UxScreen(
-    UxCategory Category,
-    string Title,
-    string Message,
-    bool ShowSteps,
-    bool ShowProgress,
-    bool CanRetry,
-    string CloseLabel,
-    string RetryLabel,
-    string OpenLabel,
-    string TechnicalCode);
+public sealed record UxScreen
+{
+    /// <summary>
+    /// UserUx names the flags by their intent; each argument fills the member in the same place:
+    /// showDetails → ShowSteps, needsRetry → ShowProgress, needsSupport → CanRetry.
+    /// </summary>
+    public UxScreen(
+        UxCategory category,
+        string title,
+        string message,
+        bool showDetails,
+        bool needsRetry,
+        bool needsSupport,
+        string closeLabel,
+        string? retryLabel = null,
+        string? errorCode = null,
+        string? primaryActionLabel = null)
+    {
+        Category = category;
+        Title = title;
+        Message = message;
+        ShowSteps = showDetails;
+        ShowProgress = needsRetry;
+        CanRetry = needsSupport;
+        CloseLabel = closeLabel;
+        RetryLabel = retryLabel;
+        OpenLabel = primaryActionLabel;
+        TechnicalCode = errorCode;
+    }
+
+    public UxCategory Category { get; }
+    public string Title { get; }
+    public string Message { get; }
+    public bool ShowSteps { get; }
+    public bool ShowProgress { get; }
+    public bool CanRetry { get; }
+    public string CloseLabel { get; }
+    public string? RetryLabel { get; }
+    public string? OpenLabel { get; }
+    public string? TechnicalCode { get; }
+}
