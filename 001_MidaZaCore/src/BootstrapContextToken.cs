@@ -103,7 +103,7 @@ public static class BootstrapContextToken
                     target = new JsonObject();
                 }
 
-                var current = (target["install_token"]?.GetValue<string>() ?? "").Trim();
+                var current = (target["install_token"]?.GetValue<string>() ?? target["token"]?.GetValue<string>() ?? "").Trim();
                 // A real token already present is kept; success is reported only when it equals
                 // the incoming one, so reapplying the same token is idempotent.
                 if (IsRealToken(current)) return string.Equals(current, incoming, StringComparison.Ordinal);

@@ -109,6 +109,10 @@ public sealed class CoreRulesTests
             Assert.False(BootstrapContextToken.TryApply(context, null, "wxyz5678abcd"));
             Assert.Equal("abcd1234efgh", BootstrapContextToken.ReadToken(context));
 
+            File.WriteAllText(context, "{\"token\":\"abcd1234efgh\"}");
+            Assert.False(BootstrapContextToken.TryApply(context, null, "wxyz5678abcd"));
+            Assert.Equal("abcd1234efgh", BootstrapContextToken.ReadToken(context));
+
             File.WriteAllText(context, "[]");
             Assert.False(BootstrapContextToken.TryApply(context, null, "wxyz5678abcd"));
             Assert.Equal("[]", File.ReadAllText(context));
