@@ -59,7 +59,8 @@ public static class WindowsPairingHost
 
             try
             {
-                return await RunHoldingMutexAsync(baseUrl, baseUrlExplicit, cancellationToken).ConfigureAwait(false);
+                // Runs to the end on this thread: only the thread that acquired a Mutex can release it.
+                return RunHoldingMutexAsync(baseUrl, baseUrlExplicit, cancellationToken).GetAwaiter().GetResult();
             }
             finally
             {
