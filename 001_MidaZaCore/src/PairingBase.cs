@@ -23,9 +23,7 @@ public static class PairingBase
             return stored;
         }
 
-        // When explicitUrl is false, a non-empty cliUrl is still returned here without any host
-        // check.
-        return InstallUrls.NormalizeBaseUrl(cliUrl);
+        return InstallUrls.DefaultBaseUrl;
     }
 
     public static string? BrowserUrl(string root, string? serverUrl)

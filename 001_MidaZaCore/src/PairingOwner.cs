@@ -92,7 +92,7 @@ public static class PairingOwner
     /// </summary>
     public static bool TryPersist(string path, string? sid)
     {
-        var value = Normalize(sid);
+        var value = AccountSid(sid);
         if (value.Length == 0 || string.IsNullOrWhiteSpace(path))
         {
             return false;
@@ -111,7 +111,7 @@ public static class PairingOwner
             string existing;
             try
             {
-                existing = Normalize(File.ReadAllText(path));
+                existing = AccountSid(File.ReadAllText(path));
             }
             catch (Exception)
             {
@@ -129,16 +129,24 @@ public static class PairingOwner
         // Writes to a side file first so a failed write cannot leave the owner file partly
         // written.
         var temporary = path + ".new";
-        File.WriteAllText(temporary, value);
-        if (File.Exists(path))
+        try
         {
-            // Only an unreadable-as-SID existing file reaches this replace. A file created between
-            // the check and the move makes File.Move throw.
-            File.Replace(temporary, path, null);
+            File.WriteAllText(temporary, value);
+            if (File.Exists(path))
+            {
+                // Only an existing file that holds no account SID reaches this replace. A file
+                // created between the check and the move makes File.Move throw, and false is returned.
+                File.Replace(temporary, path, null);
+            }
+            else
+            {
+                File.Move(temporary, path);
+            }
         }
-        else
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            File.Move(temporary, path);
+            try { File.Delete(temporary); } catch (Exception) { }
+            return false;
         }
 
         return true;

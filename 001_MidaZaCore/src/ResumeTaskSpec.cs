@@ -33,9 +33,9 @@ public static class ResumeTaskSpec
             throw new ArgumentException("owner required", nameof(ownerSid));
         }
 
-        // StartBoundary has no offset suffix, so Task Scheduler reads it as local time. The value
-        // is written in UTC digits, e.g. 2024-05-01T12:00:00 for any offset input.
-        var one = oneShotUtc.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+        // StartBoundary carries the Z suffix, so Task Scheduler reads it as UTC, e.g.
+        // 2024-05-01T12:00:00Z for any offset input.
+        var one = oneShotUtc.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture);
         XNamespace ns = "http://schemas.microsoft.com/windows/2004/02/mit/task";
         var doc = new XDocument(
             new XElement(

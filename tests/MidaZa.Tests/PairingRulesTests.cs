@@ -54,8 +54,10 @@ public sealed class PairingRulesTests
         {
             Assert.False(PairingOwner.TryPersist(owner, "not a sid"));
             Assert.False(PairingOwner.TryPersist("pairing-owner.sid", User));
+            Assert.False(PairingOwner.TryPersist(owner, "S-1-5-5-0-123456"));
+            Assert.False(File.Exists(owner));
             Directory.CreateDirectory(dir);
-            File.WriteAllText(owner, "garbage");
+            File.WriteAllText(owner, "S-1-5-5-0-123456");
             Assert.True(PairingOwner.TryPersist(owner, User.ToLowerInvariant()));
             Assert.Equal(User, File.ReadAllText(owner));
             Assert.True(PairingOwner.TryPersist(owner, User));
@@ -66,6 +68,14 @@ public sealed class PairingRulesTests
         {
             Directory.Delete(dir, recursive: true);
         }
+    }
+
+    [Fact]
+    public void The_pairing_base_is_an_allowed_cli_url_then_the_stored_one_then_the_default()
+    {
+        Assert.Equal("http://127.0.0.1:8765", PairingBase.Resolve(true, "http://127.0.0.1:8765/", "http://localhost:1"));
+        Assert.Equal("http://localhost:1", PairingBase.Resolve(true, "https://elsewhere.example", "http://localhost:1/"));
+        Assert.Equal(InstallUrls.DefaultBaseUrl, PairingBase.Resolve(true, "https://elsewhere.example", "https://elsewhere.example"));
     }
 
     [Fact]
@@ -97,7 +107,7 @@ public sealed class PairingRulesTests
             User.ToLowerInvariant()));
         XNamespace ns = "http://schemas.microsoft.com/windows/2004/02/mit/task";
         Assert.Equal(User, xml.Descendants(ns + "UserId").Single().Value);
-        Assert.Equal("2026-12-13T08:00:00", xml.Descendants(ns + "StartBoundary").Single().Value);
+        Assert.Equal("2026-12-13T08:00:00Z", xml.Descendants(ns + "StartBoundary").Single().Value);
         Assert.Equal(@"C:\ProgramData\BrasaRix\BrasaRix-Pair.exe", xml.Descendants(ns + "Command").Single().Value);
         Assert.Equal("--resume", xml.Descendants(ns + "Arguments").Single().Value);
 
