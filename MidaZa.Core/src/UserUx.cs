@@ -53,9 +53,9 @@ public static class UserUx
                     en
                         ? "BrasaRix is already being installed on this PC.\n\nWait a few moments for the current installation to finish.\n\nIf no other BrasaRix window is open, wait one minute then try again."
                         : "BrasaRix est déjà en cours d'installation sur votre PC.\n\nPatientez quelques instants jusqu'à la fin de l'installation en cours.\n\nSi aucune autre fenêtre BrasaRix n'est ouverte, attendez une minute puis réessayez.",
-                    showDetails: false,
-                    needsRetry: false,
-                    needsSupport: false,
+                    showSteps: false,
+                    showProgress: false,
+                    canRetry: false,
                     closeLabel: en ? "Close" : "Fermer",
                     errorCode: errorCode);
 
@@ -66,9 +66,9 @@ public static class UserUx
                     en
                         ? "BrasaRix could not find the information needed to connect this PC to your account.\n\nReturn to your BrasaRix space and download the installer again from the install page."
                         : "BrasaRix ne retrouve pas les informations nécessaires pour connecter ce PC à votre compte.\n\nRetournez sur votre espace BrasaRix et téléchargez à nouveau l'installateur depuis la page d'installation.",
-                    showDetails: false,
-                    needsRetry: false,
-                    needsSupport: false,
+                    showSteps: false,
+                    showProgress: false,
+                    canRetry: false,
                     closeLabel: en ? "Close" : "Fermer",
                     errorCode: errorCode);
 
@@ -79,17 +79,15 @@ public static class UserUx
             case ErrorCodes.PairingDenied:
             case ErrorCodes.PairingExpired:
             case ErrorCodes.HandoffTimeout:
-                // This screen carries a retry label while needsRetry is false, so whether Retry
-                // shows depends on how the UI reads these two fields.
                 return new UxScreen(
                     UxCategory.Failure,
                     en ? "Could not link this PC" : "Impossible d'associer ce PC",
                     en
                         ? "BrasaRix could not link this PC to your account.\n\nOpen brasarix.example, sign in if needed, then try again.\n\nIf your browser did not open, use the install page in your BrasaRix space."
                         : "BrasaRix n'a pas pu associer ce PC à votre compte.\n\nOuvrez brasarix.example, connectez-vous si besoin, puis réessayez.\n\nSi le navigateur ne s'est pas ouvert, utilisez la page d'installation de votre espace BrasaRix.",
-                    showDetails: false,
-                    needsRetry: false,
-                    needsSupport: true,
+                    showSteps: false,
+                    showProgress: false,
+                    canRetry: true,
                     closeLabel: en ? "Close" : "Fermer",
                     retryLabel: en ? "Retry" : "Réessayer",
                     errorCode: errorCode);
@@ -104,15 +102,15 @@ public static class UserUx
                     en
                         ? "BrasaRix could not download the required files.\n\nCheck your Internet connection then try again."
                         : "BrasaRix n'a pas pu télécharger les fichiers nécessaires.\n\nVérifiez votre connexion Internet puis réessayez.",
-                    showDetails: false,
-                    needsRetry: false,
-                    needsSupport: true,
+                    showSteps: false,
+                    showProgress: false,
+                    canRetry: true,
                     closeLabel: en ? "Close" : "Fermer",
                     retryLabel: en ? "Retry" : "Réessayer",
                     errorCode: errorCode);
 
             // Only this screen and the two "not valid" screens name the specific fix, so they set
-            // needsSupport to false.
+            // canRetry to false.
             case ErrorCodes.ElevationDenied:
                 return new UxScreen(
                     UxCategory.Failure,
@@ -122,9 +120,9 @@ public static class UserUx
                     en
                         ? "Restart the installation and accept the administrator prompt when Windows asks."
                         : "Relancez l'installation et acceptez la demande d'administrateur lorsque Windows l'affiche.",
-                    showDetails: false,
-                    needsRetry: false,
-                    needsSupport: false,
+                    showSteps: false,
+                    showProgress: false,
+                    canRetry: false,
                     closeLabel: en ? "Close" : "Fermer",
                     errorCode: errorCode);
 
@@ -137,9 +135,9 @@ public static class UserUx
                     en
                         ? "This installer cannot run for this BrasaRix environment.\n\nDownload the installer again from your BrasaRix space."
                         : "Cet installateur ne peut pas s'exécuter pour cet environnement BrasaRix.\n\nTéléchargez à nouveau l'installateur depuis votre espace BrasaRix.",
-                    showDetails: false,
-                    needsRetry: false,
-                    needsSupport: false,
+                    showSteps: false,
+                    showProgress: false,
+                    canRetry: false,
                     closeLabel: en ? "Close" : "Fermer",
                     errorCode: errorCode);
 
@@ -154,9 +152,9 @@ public static class UserUx
                     en
                         ? "BrasaRix was installed on this PC, but we have not connected it to your account yet.\n\nCheck your Internet connection then try again."
                         : "BrasaRix a bien été installé sur votre PC, mais nous n'avons pas encore réussi à le connecter à votre compte.\n\nVérifiez votre connexion Internet puis réessayez.",
-                    showDetails: true,
-                    needsRetry: false,
-                    needsSupport: true,
+                    showSteps: true,
+                    showProgress: false,
+                    canRetry: true,
                     closeLabel: en ? "Close" : "Fermer",
                     retryLabel: en ? "Retry connection" : "Réessayer la connexion",
                     errorCode: errorCode);
@@ -168,9 +166,9 @@ public static class UserUx
                     en
                         ? "A problem occurred while installing BrasaRix.\n\nYou can try again. If it keeps happening, BrasaRix support can help."
                         : "Un problème est survenu pendant l'installation de BrasaRix.\n\nVous pouvez réessayer. Si le problème persiste, le support BrasaRix pourra vous aider.",
-                    showDetails: true,
-                    needsRetry: false,
-                    needsSupport: true,
+                    showSteps: true,
+                    showProgress: false,
+                    canRetry: true,
                     closeLabel: en ? "Close" : "Fermer",
                     retryLabel: en ? "Retry" : "Réessayer",
                     errorCode: errorCode);
@@ -183,9 +181,9 @@ public static class UserUx
                     en
                         ? "Something went wrong. Try again. If it continues, use PowerShell install from your BrasaRix space or contact support."
                         : "Un problème est survenu. Réessayez. Si cela continue, utilisez l'installation PowerShell depuis votre espace ou contactez le support.",
-                    showDetails: true,
-                    needsRetry: false,
-                    needsSupport: true,
+                    showSteps: true,
+                    showProgress: false,
+                    canRetry: true,
                     closeLabel: en ? "Close" : "Fermer",
                     retryLabel: en ? "Retry" : "Réessayer",
                     errorCode: string.IsNullOrEmpty(errorCode) ? null : errorCode);
@@ -193,7 +191,7 @@ public static class UserUx
     }
 
     /// <summary>
-    /// The Success screen has no error code. It is the only screen that sets needsRetry to true and
+    /// The Success screen has no error code. It is the only screen that sets showProgress to true and
     /// gives a primary action label.
     /// </summary>
     public static UxScreen Success()
@@ -205,9 +203,9 @@ public static class UserUx
             en
                 ? "Your PC is now connected to BrasaRix.\n\nThe first information may take a few moments to appear in your space."
                 : "Votre PC est maintenant connecté à BrasaRix.\n\nLes premières informations peuvent prendre quelques instants avant d'apparaître dans votre espace.",
-            showDetails: true,
-            needsRetry: true,
-            needsSupport: false,
+            showSteps: true,
+            showProgress: true,
+            canRetry: false,
             closeLabel: en ? "Done" : "Terminer",
             primaryActionLabel: en ? "Open BrasaRix" : "Ouvrir BrasaRix");
     }

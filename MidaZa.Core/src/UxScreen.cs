@@ -3,17 +3,13 @@ namespace MidaZa.Core;
 /// <summary>Calm setup card copy. Never embed tokens, PINs, or scriptlines.</summary>
 public sealed record UxScreen
 {
-    /// <summary>
-    /// UserUx names the flags by their intent; each argument fills the member in the same place:
-    /// showDetails → ShowSteps, needsRetry → ShowProgress, needsSupport → CanRetry.
-    /// </summary>
     public UxScreen(
         UxCategory category,
         string title,
         string message,
-        bool showDetails,
-        bool needsRetry,
-        bool needsSupport,
+        bool showSteps,
+        bool showProgress,
+        bool canRetry,
         string closeLabel,
         string? retryLabel = null,
         string? errorCode = null,
@@ -22,9 +18,9 @@ public sealed record UxScreen
         Category = category;
         Title = title;
         Message = message;
-        ShowSteps = showDetails;
-        ShowProgress = needsRetry;
-        CanRetry = needsSupport;
+        ShowSteps = showSteps;
+        ShowProgress = showProgress;
+        CanRetry = canRetry;
         CloseLabel = closeLabel;
         RetryLabel = retryLabel;
         OpenLabel = primaryActionLabel;

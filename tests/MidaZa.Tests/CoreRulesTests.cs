@@ -75,7 +75,7 @@ public sealed class CoreRulesTests
         Assert.Equal((UxCategory.Failure, false, false, ErrorCodes.TokenInvalid), (invalid.Category, invalid.ShowSteps, invalid.CanRetry, invalid.TechnicalCode));
         Assert.Equal(invalid.Title, UserUx.ForError(ErrorCodes.HostDenied).Title);
 
-        // needsSupport fills CanRetry, so the pairing and download screens offer Retry.
+        // The pairing and download screens offer Retry.
         foreach (var code in new[] { ErrorCodes.PairingDenied, ErrorCodes.NetworkError, ErrorCodes.ServiceNotRunning })
         {
             var screen = UserUx.ForError(code);
