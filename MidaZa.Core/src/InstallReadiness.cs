@@ -20,16 +20,16 @@ public static class InstallReadiness
             || expected.Length == 0
             || !string.Equals(arp, expected, StringComparison.Ordinal))
         {
-            return 30;
+            return QuietExitCodes.InstallFail;
         }
 
         // The service state is checked only after presence and version pass, so 40 always implies
         // the version matched.
         if (!facts.ServiceRunning)
         {
-            return 40;
+            return QuietExitCodes.ServiceFail;
         }
 
-        return 0;
+        return QuietExitCodes.Success;
     }
 }

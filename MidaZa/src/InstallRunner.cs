@@ -156,7 +156,7 @@ internal sealed class InstallRunner
 
     /// <summary>
     /// Registers the setup in the programs list, then judges the uninstall key, its version and
-    /// the agent service as InstallReadiness does: 30 is a failed install, 40 a stopped service.
+    /// the agent service as InstallReadiness does.
     /// </summary>
     private static void RegisterAndVerify()
     {
@@ -173,9 +173,9 @@ internal sealed class InstallRunner
         var facts = new InstallFacts(key is not null, running, key?.GetValue("DisplayVersion") as string);
         switch (InstallReadiness.ExitCode(facts, version))
         {
-            case 30:
+            case QuietExitCodes.InstallFail:
                 throw new BootstrapperException(ErrorCodes.InstallScriptFailed, "verify");
-            case 40:
+            case QuietExitCodes.ServiceFail:
                 throw new BootstrapperException(ErrorCodes.ServiceNotRunning, "service");
         }
     }
