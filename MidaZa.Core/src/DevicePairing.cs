@@ -29,11 +29,11 @@ public static class DevicePairing
         // value agree. The base URL is vetted before any request carries the challenge.
         if (!HostAllowlist.TryValidate(baseUrl, out _, out var denyHost) || denyHost.Length > 0)
         {
-            return new PairingOutcome(false, null, "HOST_DENIED", denyHost);
+            return new PairingOutcome(false, null, ErrorCodes.HostDenied, denyHost);
         }
 
-        log?.Invoke("pairing_started", "browser_pairing");
-        log?.Invoke("token_source", "browser_pairing");
+        log?.Invoke(LogEvents.PairingStarted, InstallContextSource.BrowserPairing);
+        log?.Invoke(LogEvents.TokenSource, InstallContextSource.BrowserPairing);
 
         // The verifier never leaves this method until the exchange. Only its S256 challenge goes
         // to the server at creation.
@@ -62,7 +62,7 @@ public static class DevicePairing
             return new PairingOutcome(
                 false,
                 null,
-                "PAIRING_FAILED",
+                ErrorCodes.PairingFailed,
                 "pairing_endpoint_unavailable");
         }
 
@@ -71,7 +71,7 @@ public static class DevicePairing
             return new PairingOutcome(
                 false,
                 null,
-                "PAIRING_FAILED",
+                ErrorCodes.PairingFailed,
                 "create=" + ((int)createResp.StatusCode));
         }
 
@@ -82,7 +82,7 @@ public static class DevicePairing
         var requestId = createDoc.RootElement.GetProperty("request_id").GetString();
         if (string.IsNullOrEmpty(requestId))
         {
-            return new PairingOutcome(false, null, "PAIRING_FAILED", "missing_request_id");
+            return new PairingOutcome(false, null, ErrorCodes.PairingFailed, "missing_request_id");
         }
 
         // A server-supplied browser_url is kept only when it has the API host and a /link-device
@@ -104,13 +104,13 @@ public static class DevicePairing
             // can open it by hand. Pairing goes on in both cases.
             if (!openBrowser(browserUrl))
             {
-                log?.Invoke("device_code_fallback", "browser_launch_failed");
+                log?.Invoke(LogEvents.DeviceCodeFallback, "browser_launch_failed");
                 report?.Invoke(browserUrl);
             }
         }
         catch (Exception ex)
         {
-            log?.Invoke("device_code_fallback", ex.GetType().Name);
+            log?.Invoke(LogEvents.DeviceCodeFallback, ex.GetType().Name);
             report?.Invoke(browserUrl);
         }
 
@@ -137,27 +137,27 @@ public static class DevicePairing
 
                 if (string.Equals(status, "approved", StringComparison.OrdinalIgnoreCase))
                 {
-                    log?.Invoke("pairing_approved", null);
+                    log?.Invoke(LogEvents.PairingApproved, null);
                     var exchanged = await ExchangeAsync(
                         http, root, requestId!, codeVerifier, state, cancellationToken).ConfigureAwait(false);
                     if (string.IsNullOrEmpty(exchanged))
                     {
-                        log?.Invoke("pairing_exchange_failed", "empty");
-                        return new PairingOutcome(false, null, "PAIRING_FAILED", "exchange_empty");
+                        log?.Invoke(LogEvents.PairingExchangeFailed, "empty");
+                        return new PairingOutcome(false, null, ErrorCodes.PairingFailed, "exchange_empty");
                     }
 
-                    log?.Invoke("pairing_exchange_succeeded", null);
+                    log?.Invoke(LogEvents.PairingExchangeSucceeded, null);
                     return new PairingOutcome(true, exchanged, "", "");
                 }
 
                 if (string.Equals(status, "expired", StringComparison.OrdinalIgnoreCase))
-                    return new PairingOutcome(false, null, "PAIRING_EXPIRED", "expired");
+                    return new PairingOutcome(false, null, ErrorCodes.PairingExpired, "expired");
                 if (string.Equals(status, "denied", StringComparison.OrdinalIgnoreCase))
-                    return new PairingOutcome(false, null, "PAIRING_DENIED", "denied");
+                    return new PairingOutcome(false, null, ErrorCodes.PairingDenied, "denied");
                 // "exchanged" means the credential was already redeemed for this request, so no
                 // second exchange is attempted.
                 if (string.Equals(status, "exchanged", StringComparison.OrdinalIgnoreCase))
-                    return new PairingOutcome(false, null, "PAIRING_FAILED", "already_exchanged");
+                    return new PairingOutcome(false, null, ErrorCodes.PairingFailed, "already_exchanged");
             }
 
             report?.Invoke(UserUx.IsEnglish()
@@ -168,7 +168,7 @@ public static class DevicePairing
             await Task.Delay(pollIntervalMs, cancellationToken).ConfigureAwait(false);
         }
 
-        return new PairingOutcome(false, null, "PAIRING_EXPIRED", "poll_timeout");
+        return new PairingOutcome(false, null, ErrorCodes.PairingExpired, "poll_timeout");
     }
 
     /// <summary>

@@ -41,7 +41,7 @@ public static class HostAllowlist
     public static bool TryValidate(string url, out Uri? uri, out string errorCode)
     {
         uri = null;
-        errorCode = "HOST_DENIED";
+        errorCode = ErrorCodes.HostDenied;
         if (string.IsNullOrWhiteSpace(url))
         {
             return false;

@@ -10,16 +10,16 @@ public static class InstallHttpErrors
         // 403 and 404 both mean the token is rejected or unknown, not that the server is down.
         if (status == 403 || status == 404)
         {
-            return "TOKEN_INVALID";
+            return ErrorCodes.TokenInvalid;
         }
 
         if (status >= 500 && status <= 599)
         {
-            return "SERVER_UNAVAILABLE";
+            return ErrorCodes.ServerUnavailable;
         }
 
         // Every other status, including 4xx other than 403/404 and 1xx-3xx, maps to this generic
         // code.
-        return "DOWNLOAD_FAILED";
+        return ErrorCodes.DownloadFailed;
     }
 }

@@ -22,15 +22,15 @@ public static class QuietExitCodes
     /// </summary>
     public static int FromErrorCode(string errorCode) => errorCode switch
     {
-        "ELEVATION_DENIED" => Elevation,
-        "HASH_MISMATCH" => Integrity,
-        "SERVICE_NOT_RUNNING" => ServiceFail,
-        "TOKEN_MISSING" => PairingDeferred,
-        "PAIRING_FAILED" or "PAIRING_DENIED" or "PAIRING_EXPIRED" or "HANDOFF_TIMEOUT" => PairingDeferred,
-        "DISK_FULL" => DiskFull,
-        "INSTALL_ALREADY_RUNNING" => AlreadyRunning,
-        "NETWORK_ERROR" or "DOWNLOAD_FAILED" or "SERVER_UNAVAILABLE" => Network,
-        "TOKEN_INVALID" or "INSTALL_SCRIPT_FAILED" or "HOST_DENIED" => InstallFail,
+        ErrorCodes.ElevationDenied => Elevation,
+        ErrorCodes.HashMismatch => Integrity,
+        ErrorCodes.ServiceNotRunning => ServiceFail,
+        ErrorCodes.TokenMissing => PairingDeferred,
+        ErrorCodes.PairingFailed or ErrorCodes.PairingDenied or ErrorCodes.PairingExpired or ErrorCodes.HandoffTimeout => PairingDeferred,
+        ErrorCodes.DiskFull => DiskFull,
+        ErrorCodes.InstallAlreadyRunning => AlreadyRunning,
+        ErrorCodes.NetworkError or ErrorCodes.DownloadFailed or ErrorCodes.ServerUnavailable => Network,
+        ErrorCodes.TokenInvalid or ErrorCodes.InstallScriptFailed or ErrorCodes.HostDenied => InstallFail,
         _ => InstallFail,
     };
 }

@@ -131,26 +131,26 @@ public static class TokenParser
         {
             if (TryValidate(options.Token, out token))
             {
-                source = "cli";
+                source = InstallContextSource.Cli;
                 errorCode = "";
                 return true;
             }
             token = "";
-            source = "cli";
-            errorCode = "TOKEN_INVALID";
+            source = InstallContextSource.Cli;
+            errorCode = ErrorCodes.TokenInvalid;
             return false;
         }
         if (TryFromFilename(processPath, out token))
         {
-            source = "filename";
+            source = InstallContextSource.Filename;
             errorCode = "";
             return true;
         }
         token = "";
-        source = "missing";
+        source = InstallContextSource.Missing;
         // A file name that matches the prefix and .exe but has an unparseable inner part reports
         // TOKEN_INVALID. Any other name reports TOKEN_MISSING.
-        errorCode = TryExtractFilenameInner(processPath, out _) ? "TOKEN_INVALID" : "TOKEN_MISSING";
+        errorCode = TryExtractFilenameInner(processPath, out _) ? ErrorCodes.TokenInvalid : ErrorCodes.TokenMissing;
         return false;
     }
 

@@ -100,7 +100,7 @@ public static class WindowsPairingHost
         var ownerOutcome = PairingOwner.Decide(exists, ownerUnreadable, owner, CurrentSid());
         // Any owner outcome other than "pair_owner_ok" is logged and stops pairing, which includes
         // a missing SID or an unreadable owner file.
-        if (ownerOutcome != "pair_owner_ok")
+        if (ownerOutcome != PairingOwner.Ok)
         {
             NoteOwnerRefusal(ownerOutcome);
             return 0;

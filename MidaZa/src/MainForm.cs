@@ -188,7 +188,7 @@ internal sealed class MainForm : Form
         {
             if (_skipAutoStart)
             {
-                ApplyScreen(UserUx.ForError("INSTALL_ALREADY_RUNNING"));
+                ApplyScreen(UserUx.ForError(ErrorCodes.InstallAlreadyRunning));
                 return;
             }
 
@@ -236,9 +236,9 @@ internal sealed class MainForm : Form
         if (!TokenParser.TryResolveWithSource(_args, _processPath, out var token, out var source, out var tokenError))
         {
             // Only a missing code leads to device pairing; any other token error is shown as is.
-            if (tokenError == "TOKEN_MISSING")
+            if (tokenError == ErrorCodes.TokenMissing)
             {
-                BootstrapperLog.WriteEvent("token_source", null, "missing");
+                BootstrapperLog.WriteEvent(LogEvents.TokenSource, null, InstallContextSource.Missing);
                 StartAssociationThenInstall();
                 return;
             }
@@ -248,14 +248,14 @@ internal sealed class MainForm : Form
         }
 
         _token = token;
-        BootstrapperLog.WriteEvent("token_source", null, source);
+        BootstrapperLog.WriteEvent(LogEvents.TokenSource, null, source);
 
         var parsed = CliParser.Parse(_args);
         _baseUrl = parsed.BaseUrl;
         // A non-empty hostError also counts as a denial, even when TryValidate returns true.
         if (!HostAllowlist.TryValidate(_baseUrl, out _, out var hostError) || hostError.Length > 0)
         {
-            ApplyScreen(UserUx.ForError("HOST_DENIED"), hostError);
+            ApplyScreen(UserUx.ForError(ErrorCodes.HostDenied), hostError);
             return;
         }
 
@@ -270,7 +270,7 @@ internal sealed class MainForm : Form
         _baseUrl = parsed.BaseUrl;
         if (!HostAllowlist.TryValidate(_baseUrl, out _, out var hostError) || hostError.Length > 0)
         {
-            ApplyScreen(UserUx.ForError("HOST_DENIED"), hostError);
+            ApplyScreen(UserUx.ForError(ErrorCodes.HostDenied), hostError);
             return;
         }
 
@@ -319,7 +319,7 @@ internal sealed class MainForm : Form
             {
                 BootstrapperLog.Write("association unexpected " + ex.GetType().Name, null);
                 BeginInvoke(new Action(() =>
-                    ApplyScreen(UserUx.ForError("PAIRING_FAILED"), ex.GetType().Name)));
+                    ApplyScreen(UserUx.ForError(ErrorCodes.PairingFailed), ex.GetType().Name)));
             }
         });
     }
@@ -362,7 +362,7 @@ internal sealed class MainForm : Form
             {
                 BootstrapperLog.Write("unexpected " + ex.GetType().Name, token);
                 BeginInvoke(new Action(() =>
-                    ApplyScreen(UserUx.ForError("INSTALL_SCRIPT_FAILED"), ex.GetType().Name)));
+                    ApplyScreen(UserUx.ForError(ErrorCodes.InstallScriptFailed), ex.GetType().Name)));
             }
         });
     }
@@ -414,7 +414,7 @@ internal sealed class MainForm : Form
             var detail = string.IsNullOrEmpty(logDetail)
                 ? screen.TechnicalCode
                 : screen.TechnicalCode + " " + logDetail;
-            BootstrapperLog.WriteEvent("installer_failed", _token, detail);
+            BootstrapperLog.WriteEvent(LogEvents.InstallerFailed, _token, detail);
         }
     }
 

@@ -35,11 +35,11 @@ internal static class OwnerDataAccess
             // is still running, and that exception is logged by the catch below.
             p?.WaitForExit(8000);
             if (p is null || p.ExitCode != 0)
-                BootstrapperLog.WriteEvent("installer_failed", null, "pair_owner_data_acl");
+                BootstrapperLog.WriteEvent(LogEvents.InstallerFailed, null, "pair_owner_data_acl");
         }
         catch (Exception ex)
         {
-            BootstrapperLog.WriteEvent("installer_failed", null, $"pair_owner_data_acl {ex.GetType().Name}");
+            BootstrapperLog.WriteEvent(LogEvents.InstallerFailed, null, $"pair_owner_data_acl {ex.GetType().Name}");
         }
     }
 }
