@@ -56,7 +56,7 @@ public static class ArpRegistration
         foreach (var assembly in new[] { Assembly.GetEntryAssembly(), fallback })
         {
             if (assembly is null) continue;
-            var metadata = System.Linq.Enumerable.FirstOrDefault(assembly.GetCustomAttributes<AssemblyMetadataAttribute>(),
+            var metadata = assembly.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(
                 a => string.Equals(a.Key, "MidaZaVersion", StringComparison.Ordinal));
             // The metadata value wins over any assembly version; a blank value is skipped and the
             // next assembly is tried.
@@ -76,7 +76,7 @@ public static class ArpRegistration
 
         // Quoting keeps a path with spaces as one argument, e.g.
         // "C:\ProgramData\BrasaRix\BrasaRix-Setup.exe" --uninstall.
-        var q = "\"" + setupExePath + "\"";
+        var quoted = "\"" + setupExePath + "\"";
         return new ArpValues
         {
             DisplayName = KeyName,
@@ -84,8 +84,8 @@ public static class ArpRegistration
             Publisher = KeyName,
             InstallLocation = installLocation,
             DisplayIcon = setupExePath,
-            UninstallString = q + " --uninstall",
-            QuietUninstallString = q + " --uninstall --quiet",
+            UninstallString = quoted + " --uninstall",
+            QuietUninstallString = quoted + " --uninstall --quiet",
             NoModify = 1,
             NoRepair = 1,
             UrlInfoAbout = "https://vendor.example/",
@@ -121,7 +121,7 @@ public static class ArpRegistration
     public static void Remove()
     {
         // The 64-bit view is forced so a 32-bit process is not redirected into WOW6432Node.
-        using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)!;
+        using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
         using var uninstall = hklm.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall", writable: true);
         // A missing parent or missing subkey does not throw, so Remove can run twice.
         uninstall?.DeleteSubKeyTree(KeyName, throwOnMissingSubKey: false);
@@ -131,7 +131,7 @@ public static class ArpRegistration
     [SupportedOSPlatform("windows")]
     private static void WriteUninstallKey(ArpValues values)
     {
-        using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)!;
+        using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
         using var key = hklm.CreateSubKey(UninstallSubKey, writable: true)
                         ?? throw new InvalidOperationException("uninstall key not created");
 
@@ -154,7 +154,7 @@ public static class ArpRegistration
     [SupportedOSPlatform("windows")]
     private static void RemoveWowNode()
     {
-        using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)!;
+        using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
         using var wow = hklm.OpenSubKey("Software\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall", writable: true);
         wow?.DeleteSubKeyTree(KeyName, throwOnMissingSubKey: false);
     }

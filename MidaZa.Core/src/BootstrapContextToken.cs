@@ -36,8 +36,7 @@ public static class BootstrapContextToken
     /// <summary>Vrai si le contexte porte deja un vrai jeton.</summary>
     public static bool IsBound(string? contextPath)
     {
-        var existing = ReadToken(contextPath);
-        return IsRealToken(existing);
+        return IsRealToken(ReadToken(contextPath));
     }
 
     /// <summary>

@@ -36,20 +36,17 @@ public static class InstallUrls
 
     public static string Bootstrap(string baseUrl, string token)
     {
-        var b = NormalizeBaseUrl(baseUrl);
         // The token is appended unescaped, so it must already be safe for a URL path.
-        return b + "/install/" + token;
+        return NormalizeBaseUrl(baseUrl) + "/install/" + token;
     }
 
     public static string BootstrapMeta(string baseUrl, string token)
     {
-        var b = NormalizeBaseUrl(baseUrl);
-        return b + "/install/" + token + "/bootstrap-meta";
+        return NormalizeBaseUrl(baseUrl) + "/install/" + token + "/bootstrap-meta";
     }
 
     public static string InstallerStarted(string baseUrl, string token)
     {
-        var b = NormalizeBaseUrl(baseUrl);
-        return b + "/install/" + token + "/installer-started";
+        return NormalizeBaseUrl(baseUrl) + "/install/" + token + "/installer-started";
     }
 }

@@ -227,7 +227,7 @@ public static class UserSessionBrowser
                 "logs");
             Directory.CreateDirectory(logs);
             var line =
-                $"{DateTime.UtcNow:o} browser_launch_failed {error.ToString()}{Environment.NewLine}";
+                $"{DateTime.UtcNow:o} browser_launch_failed {error}{Environment.NewLine}";
             File.AppendAllText(Path.Combine(logs, "bootstrapper.log"), line);
         }
         catch
