@@ -35,7 +35,7 @@ public static class ResumeTaskSpec
 
         // StartBoundary carries the Z suffix, so Task Scheduler reads it as UTC, e.g.
         // 2024-05-01T12:00:00Z for any offset input.
-        var one = oneShotUtc.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture);
+        var startBoundary = oneShotUtc.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture);
         XNamespace ns = "http://schemas.microsoft.com/windows/2004/02/mit/task";
         var doc = new XDocument(
             new XElement(
@@ -60,7 +60,7 @@ public static class ResumeTaskSpec
                         new XElement(ns + "Delay", "PT15S")),
                     new XElement(
                         ns + "TimeTrigger",
-                        new XElement(ns + "StartBoundary", one),
+                        new XElement(ns + "StartBoundary", startBoundary),
                         new XElement(ns + "Enabled", "true"))),
                 new XElement(
                     ns + "Settings",
