@@ -90,8 +90,8 @@ internal sealed class MainForm : Form
             Text = UserUx.InstallingTitle()
         };
 
-        // One label per step name, stacked 22 px apart from y=84; with four names the last row
-        // ends at y=172, above the bar at 202.
+        // One label per step name, stacked 22 px apart from y=84; with five names the last row
+        // starts at y=172 and ends at 194, above the bar at 202.
         _steps = new Label[_stepNames.Length];
         for (var i = 0; i < _stepNames.Length; i++)
         {
